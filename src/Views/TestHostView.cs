@@ -1,0 +1,5 @@
+using System.Windows.Controls;
+
+namespace SSPCTester.UI.Views;
+
+public partial class TestHostView : UserControl{public TestHostView()=>InitializeComponent();}
