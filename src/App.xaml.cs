@@ -244,7 +244,6 @@ public partial class App : System.Windows.Application
         new System.Collections.Generic.Dictionary<string, string?>
         {
             ["Devices:MockMode"] = "false",
-            ["Devices:Sspc:UseMock"] = "false",
             ["Devices:Sspc:AutoConnect"] = "true",
             ["Devices:Sspc:PortName"] = "COM1",
             ["Devices:Sspc:BaudRate"] = "9600",
