@@ -1,7 +1,11 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using Pcie8586Probe.Hardware;
 using SSPCTester.Devices.Config;
+using SSPCTester.Devices.Drivers;
 using SSPCTester.Devices.Drivers.Mock;
+using SSPCTester.Devices.Drivers.Real;
 using SSPCTester.Devices.Interfaces;
 using SSPCTester.Logic.Models;
 using SSPCTester.Logic.Storage;
@@ -22,7 +26,7 @@ public sealed class LogicTests : IDisposable
 
     private sealed record Bench(TestContext Ctx, MockSspc Mock, IOptions<DeviceOptions> Options);
 
-    // Two SSPC channels on the simulated bench; a capture is 23 ms at 20 kHz, output volts = raw × 2 + 1.
+    // The program's switchable drivers set to the simulated bench: two SSPC channels; a capture is 23 ms at 20 kHz, output volts = raw × 2 + 1.
     private async Task<Bench> BenchAsync(bool connectSspc = true)
     {
         var o = Options.Create(new DeviceOptions
@@ -38,10 +42,10 @@ public sealed class LogicTests : IDisposable
         });
         var mock = new MockSspc(o);
         var mockPower = new MockPowerSupply(mock);
-        ISspc sspc = mock;
-        IPowerSupply power = mockPower;
-        ILoad load = new MockLoad(mock, mockPower);
-        IDaq daq = new MockDaq(mock, o);
+        var sspc = new ConfigurableSspc(o, mock, new SspcModbus(o, NullLogger<SspcModbus>.Instance));
+        var power = new ConfigurablePowerSupply(o, mockPower, new Udp5080(o));
+        var load = new ConfigurableLoad(o, new MockLoad(mock, mockPower), new It87xxLoad(o));
+        var daq = new ConfigurableDaq(o, new MockDaq(mock, o), new Pcie8586Daq(o, new Pcie8586Digitizer()));
         foreach (var d in new IDeviceConnection[] { power, load, daq, sspc }.SkipLast(connectSspc ? 0 : 1))
             await d.ConnectAsync();
         var project = await new ProjectStore { ProjectsRoot = _root }.CreateAsync("P1", "SN1", "M1", "张三");
