@@ -100,9 +100,12 @@ public class DriverTests
     }
 
     [Fact]
-    public async Task Pci2312SafetyDio_OutputsReadBackThroughTheLoop()
+    public async Task Pci2312SafetyDio_OutputsReadBackThroughTheLoop_AndIsRefusedWhileDisabled()
     {
-        var dio = new Pci2312SafetyDio(Opts(_ => { }));
+        var options = Opts(_ => { });
+        var dio = new Pci2312SafetyDio(options);
+        Assert.False(await new ConfigurableSafetyDio(options, new MockSafetyDio(), dio).ConnectAsync());
+        Assert.False(dio.IsConnected);
         Assert.True(await dio.ConnectAsync());
         await dio.WriteOutputAsync(5, true);
         await dio.WriteOutputAsync(3, true);

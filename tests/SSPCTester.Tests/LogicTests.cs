@@ -93,6 +93,37 @@ public sealed class LogicTests : IDisposable
         Assert.Equal(4, lines.Count(l => l.StepStatus == TestStatus.Fail && l.Message.StartsWith("结束")));
     }
 
+    private sealed class Throwing : ITestModule
+    {
+        public string Name => "故障模块";
+        public Task<TestStatus> RunAsync(TestContext ctx, IProgress<TestProgress> progress, CancellationToken ct) =>
+            throw new InvalidOperationException("设备无应答");
+    }
+
+    [Fact]
+    public async Task ModuleError_FailsThatModule_RunGoesOn()
+    {
+        var b = await BenchAsync();
+        var lines = new Lines();
+        await new TestRunner().RunAllAsync(b.Ctx, [new Throwing(), new BasicTest()], lines, default);
+
+        Assert.Equal(TestStatus.Fail, b.Ctx.Project.OverallStatus);
+        Assert.Contains(lines, l => l.StepStatus == TestStatus.Fail && l.Message.Contains("设备无应答"));
+        Assert.Equal(2, b.Ctx.Project.BasicResults.Count);
+    }
+
+    [Fact]
+    public async Task PowerAndProtect_FailOnLargeDropOrNoTrip()
+    {
+        var b = await BenchAsync();
+        b.Ctx.Project.Dut.RatedCurrentA = 6; // 9 A stays below the mock's 10 A trip
+        Assert.Equal(TestStatus.Fail, await new ProtectTest().RunAsync(b.Ctx, new Lines(), default));
+        Assert.All(b.Ctx.Project.ProtectResults, r => Assert.False(r.Tripped));
+        b.Ctx.Project.Dut.RatedCurrentA = 150; // the channel trips, so the output collapses
+        Assert.Equal(TestStatus.Fail, await new PowerTest().RunAsync(b.Ctx, new Lines(), default));
+        Assert.All(b.Ctx.Project.PowerResults, r => Assert.Equal(28, r.VoltageDrop, 6));
+    }
+
     [Fact]
     public async Task CurveTest_SkippedWithoutOneCalibratedEnabledOutputChannel()
     {
