@@ -64,8 +64,9 @@ public sealed partial class MainViewModel(IServiceProvider sp, ProjectStore stor
             });
     }
 
-    private void Open(Project p, ProjectNodeKind kind = ProjectNodeKind.Info)
+    private async void Open(Project stale, ProjectNodeKind kind = ProjectNodeKind.Info)
     {
+        var p = await store.LoadAsync(stale.FolderPath); // what was last saved, not the tree's copy
         CurrentProject = p;
         if (kind == ProjectNodeKind.Test) { testHost.SetProject(p); CurrentPage = testHost; }
         else if (kind == ProjectNodeKind.Report) { var r = Get<ReportViewModel>(); r.SetProject(p); CurrentPage = r; }
