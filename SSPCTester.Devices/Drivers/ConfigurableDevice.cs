@@ -2,7 +2,7 @@ using SSPCTester.Devices.Interfaces;
 
 namespace SSPCTester.Devices.Drivers;
 
-/// <summary>可切换设备基类：连接时按 UseMock 选用模拟或真实设备，直到断开。</summary>
+/// <summary>可切换设备基类：连接时按 MockMode 或 UseMock 选用模拟或真实设备，直到断开。</summary>
 public abstract class ConfigurableDevice<T> : IDeviceConnection where T : class, IDeviceConnection
 {
     private readonly T _mock, _real;

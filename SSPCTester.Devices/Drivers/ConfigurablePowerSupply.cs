@@ -8,7 +8,7 @@ namespace SSPCTester.Devices.Drivers;
 
 /// <summary>可切换的程控电源（模拟 / UDP5080）。</summary>
 public sealed class ConfigurablePowerSupply(IOptions<DeviceOptions> options, MockPowerSupply mock, Udp5080 real)
-    : ConfigurableDevice<IPowerSupply>(mock, real, () => options.Value.PowerSupply.UseMock), IPowerSupply
+    : ConfigurableDevice<IPowerSupply>(mock, real, () => options.Value.MockMode || options.Value.PowerSupply.UseMock), IPowerSupply
 {
     public Task<string> QueryIdentityAsync() => Current.QueryIdentityAsync();
     public Task<double> ReadVoltageAsync() => Current.ReadVoltageAsync();

@@ -8,7 +8,7 @@ namespace SSPCTester.Devices.Drivers;
 
 /// <summary>可切换的急停 DIO（模拟 / PCI2312）；未启用时不连接。</summary>
 public sealed class ConfigurableSafetyDio(IOptions<DeviceOptions> options, MockSafetyDio mock, Pci2312SafetyDio real)
-    : ConfigurableDevice<ISafetyDio>(mock, real, () => options.Value.Pci2312.UseMock), ISafetyDio
+    : ConfigurableDevice<ISafetyDio>(mock, real, () => options.Value.MockMode || options.Value.Pci2312.UseMock), ISafetyDio
 {
     public override Task<bool> ConnectAsync() =>
         options.Value.Pci2312.Enabled ? base.ConnectAsync() : Task.FromResult(false);

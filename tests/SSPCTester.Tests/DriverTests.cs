@@ -132,7 +132,11 @@ public class DriverTests
         Assert.True(await power.ConnectAsync());
         Assert.True(mock.IsConnected);
         Assert.Equal("模拟 UDP5080", await power.QueryIdentityAsync());
-        Assert.Equal(3, senders.Count);
+        (options.Value.PowerSupply.UseMock, options.Value.MockMode) = (false, true); // global switch alone
+        await power.DisconnectAsync();
+        Assert.True(await power.ConnectAsync());
+        Assert.Equal("模拟 UDP5080", await power.QueryIdentityAsync());
+        Assert.Equal(5, senders.Count);
         Assert.All(senders, s => Assert.Same(power, s));
     }
 }
