@@ -280,9 +280,9 @@ public partial class ReportViewModel : ObservableObject
     partial void OnSelectedFormatChoiceChanged(ReportFormatChoice? value)
     {
         if (value is null) return;
-        // Writes the choice back onto the options instance, so CurrentFormat falls back to it if
-        // the selection is ever null.
-        _opts.Format = value.Format.ToString();
+        // Writes the choice back onto the options instance under the settings page's names, so
+        // CurrentFormat falls back to it if the selection is ever null.
+        _opts.Format = value.Format switch { ReportOutputFormat.Word => "Word", ReportOutputFormat.PDFAndWord => "Both", _ => "Pdf" };
         RefreshReportFiles(selectLatest: true);
     }
 
