@@ -93,9 +93,9 @@ public partial class App : System.Windows.Application
         catch (Exception ex)
         {
             // This covers failures in configuration, DI building and window construction alike.
-            // The process is not shut down here.
+            // No window is open, so the process is shut down after the message.
             FatalCrash(ex);
-            return;
+            Shutdown(1);
         }
     }
 
