@@ -52,5 +52,5 @@ public sealed partial class CurveTestViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Popup() => new CurvePopupWindow(this).Show();
+    private void Popup() => new CurvePopupWindow(this) { Owner = Application.Current.MainWindow }.Show();
 }
