@@ -38,16 +38,14 @@ public sealed class SafetyMonitorService(ISafetyDio dio, IOptions<DeviceOptions>
         var active = await dio.ReadInputAsync(o.EmergencyInputChannel).ConfigureAwait(false) == o.EmergencyInputActiveHigh;
         if (active == _active) return;
         _active = active;
-        await dio.WriteOutputAsync(o.AlarmOutputChannel, active ? o.AlarmOutputActiveHigh : !o.AlarmOutputActiveHigh).ConfigureAwait(false);
+        // The stop is raised first, so a failed alarm write cannot lose it.
         if (active)
         {
             log.Add(UiLogLevel.Error, "急停已触发：测试中止，报警输出已置位。");
             EmergencyStop?.Invoke();
         }
-        else
-        {
-            log.Add(UiLogLevel.Info, "急停已解除，报警输出已复位。");
-        }
+        await dio.WriteOutputAsync(o.AlarmOutputChannel, active ? o.AlarmOutputActiveHigh : !o.AlarmOutputActiveHigh).ConfigureAwait(false);
+        if (!active) log.Add(UiLogLevel.Info, "急停已解除，报警输出已复位。");
     }
 
     public void Dispose() => _cts.Cancel();
