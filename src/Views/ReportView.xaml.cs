@@ -32,8 +32,16 @@ public partial class ReportView : UserControl
                 NavigateBlank();
             }
         };
+        // Loaded again with the same view model, DataContextChanged does not fire, so attach here.
+        Loaded += (_, _) =>
+        {
+            if (_viewModel is not null || DataContext is not ReportViewModel model) return;
+            _viewModel = model;
+            _viewModel.PropertyChanged += ViewModel_PropertyChanged;
+            NavigatePreview(_viewModel.PreviewSource);
+        };
         // On unload, detach and clear the page so a closed screen keeps no report loaded and
-        // ignores later selection changes.
+        // ignores later selection changes until it is loaded again.
         Unloaded += (_, _) =>
         {
             if (_viewModel is not null) _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
