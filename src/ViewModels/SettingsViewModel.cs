@@ -567,14 +567,21 @@ public partial class SettingsViewModel : ObservableObject
         return dlg.ShowDialog() == true ? dlg.FolderName : null;
     }
 
-    private static void OpenDirectory(string path)
+    private void OpenDirectory(string path)
     {
         if (string.IsNullOrWhiteSpace(path))
             return;
         // Create the folder first so Explorer opens it even when it does not exist yet. An invalid
-        // path throws here.
-        Directory.CreateDirectory(path);
-        Process.Start("explorer.exe", path);
+        // or inaccessible path is reported in the log instead of escaping the command.
+        try
+        {
+            Directory.CreateDirectory(path);
+            Process.Start("explorer.exe", path);
+        }
+        catch (Exception ex)
+        {
+            _log.Add(UiLogLevel.Error, "打开文件夹失败：" + ex.Message);
+        }
     }
 
     private static DeviceOptions CloneDeviceOptions(DeviceOptions source) => new()
