@@ -576,7 +576,7 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             Directory.CreateDirectory(path);
-            Process.Start("explorer.exe", path);
+            Process.Start("explorer.exe", path)?.Dispose();
         }
         catch (Exception ex)
         {
