@@ -123,17 +123,18 @@ public partial class App : System.Windows.Application
         if (_services != null)
         {
             // 退出前依次断开所有设备
-            try
+            // The devices disconnect in this order on the UI thread, each blocking until done.
+            // Each has its own try, so one failure does not skip the disconnects after it.
+            void Disconnect(Func<System.Threading.Tasks.Task> disconnect)
             {
-                // The devices disconnect in this order on the UI thread, each blocking until done.
-                // They share one try, so the first failure skips every disconnect after it.
-                _services.GetRequiredService<ISspc>().DisconnectAsync().GetAwaiter().GetResult();
-                _services.GetRequiredService<IPowerSupply>().DisconnectAsync().GetAwaiter().GetResult();
-                _services.GetRequiredService<ILoad>().DisconnectAsync().GetAwaiter().GetResult();
-                _services.GetRequiredService<IDaq>().DisconnectAsync().GetAwaiter().GetResult();
-                _services.GetRequiredService<ISafetyDio>().DisconnectAsync().GetAwaiter().GetResult();
+                try { disconnect().GetAwaiter().GetResult(); }
+                catch (Exception ex) { Log.Warning(ex, "退出时保存配置或断开设备失败。"); }
             }
-            catch (Exception ex) { Log.Warning(ex, "退出时保存配置或断开设备失败。"); }
+            Disconnect(() => _services.GetRequiredService<ISspc>().DisconnectAsync());
+            Disconnect(() => _services.GetRequiredService<IPowerSupply>().DisconnectAsync());
+            Disconnect(() => _services.GetRequiredService<ILoad>().DisconnectAsync());
+            Disconnect(() => _services.GetRequiredService<IDaq>().DisconnectAsync());
+            Disconnect(() => _services.GetRequiredService<ISafetyDio>().DisconnectAsync());
         }
 
         // Disposed only after the disconnects, because disposing the container disposes the
