@@ -162,8 +162,8 @@ public partial class App : System.Windows.Application
             deviceOptions.Daq.UseMock = deviceOptions.MockMode;
             deviceOptions.Pci2312.UseMock = deviceOptions.MockMode;
         }
-        var storageOptions = cfg.GetSection("Storage").Get<StorageOptions>() ?? new StorageOptions();
-        var reportOptions = cfg.GetSection("Report").Get<ReportOptions>() ?? new ReportOptions();
+        var storageOptions = cfg.GetSection(StorageOptions.SectionName).Get<StorageOptions>() ?? new StorageOptions();
+        var reportOptions = cfg.GetSection(ReportOptions.SectionName).Get<ReportOptions>() ?? new ReportOptions();
 
         services.AddSingleton(Microsoft.Extensions.Options.Options.Create(deviceOptions));
         services.AddSingleton(Microsoft.Extensions.Options.Options.Create(storageOptions));
