@@ -3,6 +3,7 @@ using System.IO;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Pcie8586Probe.Hardware;
 using Serilog;
 using Serilog.Extensions.Logging;
@@ -65,7 +66,7 @@ public partial class App : System.Windows.Application
                 Log.Logger = new LoggerConfiguration()
                     .MinimumLevel.Information()
                     .WriteTo.Debug()
-                    .WriteTo.File(fallback, rollingInterval: Serilog.RollingInterval.Day, retainedFileCountLimit: 7)
+                    .WriteTo.File(fallback, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 7)
                     .CreateLogger();
             }
 
@@ -125,7 +126,7 @@ public partial class App : System.Windows.Application
             // 退出前依次断开所有设备
             // The devices disconnect in this order on the UI thread, each blocking until done.
             // Each has its own try, so one failure does not skip the disconnects after it.
-            void Disconnect(Func<System.Threading.Tasks.Task> disconnect)
+            void Disconnect(Func<Task> disconnect)
             {
                 try { disconnect().GetAwaiter().GetResult(); }
                 catch (Exception ex) { Log.Warning(ex, "退出时保存配置或断开设备失败。"); }
@@ -165,9 +166,9 @@ public partial class App : System.Windows.Application
         var storageOptions = cfg.GetSection(StorageOptions.SectionName).Get<StorageOptions>() ?? new StorageOptions();
         var reportOptions = cfg.GetSection(ReportOptions.SectionName).Get<ReportOptions>() ?? new ReportOptions();
 
-        services.AddSingleton(Microsoft.Extensions.Options.Options.Create(deviceOptions));
-        services.AddSingleton(Microsoft.Extensions.Options.Options.Create(storageOptions));
-        services.AddSingleton(Microsoft.Extensions.Options.Options.Create(reportOptions));
+        services.AddSingleton(Options.Create(deviceOptions));
+        services.AddSingleton(Options.Create(storageOptions));
+        services.AddSingleton(Options.Create(reportOptions));
 
         // Drivers are singletons, so every consumer of an interface shares one instance. The
         // disconnects in OnExit therefore reach the same connections the tests used.
@@ -191,7 +192,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<UserSettingsStore>();
         services.AddSingleton<ProjectStore>(sp =>
         {
-            var o = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<StorageOptions>>().Value;
+            var o = sp.GetRequiredService<IOptions<StorageOptions>>().Value;
             // The directory is created on first resolution, and only for a non-empty path.
             // ExpandEnvPaths has already expanded the path by then.
             if (!string.IsNullOrEmpty(o.ProjectsRoot)) Directory.CreateDirectory(o.ProjectsRoot);
@@ -206,7 +207,7 @@ public partial class App : System.Windows.Application
         services.AddTransient<BasicTest>();
         // CurveTest is built by hand, so its second constructor argument is always null here.
         services.AddTransient<CurveTest>(sp =>
-            new CurveTest(sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<DeviceOptions>>(), null));
+            new CurveTest(sp.GetRequiredService<IOptions<DeviceOptions>>(), null));
         services.AddTransient<PowerTest>();
         services.AddTransient<ProtectTest>();
 
@@ -241,8 +242,8 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>内置默认配置：保证缺少 appsettings.json 时应用仍能启动。</summary>
-    private static System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string?>> DefaultSettings() =>
-        new System.Collections.Generic.Dictionary<string, string?>
+    private static IEnumerable<KeyValuePair<string, string?>> DefaultSettings() =>
+        new Dictionary<string, string?>
         {
             ["Devices:MockMode"] = "false",
             ["Devices:Sspc:AutoConnect"] = "true",

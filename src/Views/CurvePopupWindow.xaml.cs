@@ -14,5 +14,5 @@ public partial class CurvePopupWindow : Window
         DataContext = vm;
     }
 
-    private void Close_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }
