@@ -130,7 +130,7 @@ public partial class ReportViewModel : ObservableObject
             // The Word file gets its own sidecar only when its info path differs from the primary
             // one (case-insensitive), so a report opened from either file can find its details.
             if (wordPath != null && !string.Equals(ReportFileHelper.BuildInfoPath(wordPath), ReportFileHelper.BuildInfoPath(primaryPath), StringComparison.OrdinalIgnoreCase))
-                ReportFileHelper.SaveInfo(BuildInfo(Project, format, now, pdfPath, wordPath), ReportFileHelper.BuildInfoPath(wordPath));
+                ReportFileHelper.SaveInfo(info, ReportFileHelper.BuildInfoPath(wordPath));
             LastOutputPath = primaryPath;
             RefreshReportFiles(primaryPath);
             _log.Add(UiLogLevel.Success, $"报告已生成：{primaryPath}");
