@@ -12,6 +12,11 @@ public static class CurveImageRenderer
     public static byte[] RenderFallingChannel(int channel, CurveData data, double? startMs, double? endMs) =>
         Render($"CH{channel} 下降沿", data, startMs, endMs);
 
+    /// <summary>按结果行的显示窗口画出已有的边沿：边沿自己的窗口优先，否则用共用窗口。</summary>
+    public static CurveReportImages RenderChannel(CurveResult row, CurveData? rising, CurveData? falling) => new(
+        rising is null ? null : RenderRisingChannel(row.Channel, rising, row.RisingViewStartMs ?? row.ViewStartMs, row.RisingViewEndMs ?? row.ViewEndMs),
+        falling is null ? null : RenderFallingChannel(row.Channel, falling, row.FallingViewStartMs ?? row.ViewStartMs, row.FallingViewEndMs ?? row.ViewEndMs));
+
     private static byte[] Render(string title, CurveData data, double? startMs, double? endMs)
     {
         using var plot = new Plot();

@@ -47,8 +47,7 @@ public sealed partial class CurveTestViewModel : ObservableObject
         if (_project is null || r is null) { RisingImage = FallingImage = null; return; }
         var rising = await WaveformStore.LoadAsync(_project, r.RisingWaveformPath);
         var falling = await WaveformStore.LoadAsync(_project, r.FallingWaveformPath);
-        RisingImage = rising is null ? null : CurveImageRenderer.RenderRisingChannel(r.Channel, rising, r.RisingViewStartMs ?? r.ViewStartMs, r.RisingViewEndMs ?? r.ViewEndMs);
-        FallingImage = falling is null ? null : CurveImageRenderer.RenderFallingChannel(r.Channel, falling, r.FallingViewStartMs ?? r.ViewStartMs, r.FallingViewEndMs ?? r.ViewEndMs);
+        (RisingImage, FallingImage) = CurveImageRenderer.RenderChannel(r, rising, falling);
     }
 
     [RelayCommand]

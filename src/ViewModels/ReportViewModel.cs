@@ -370,9 +370,7 @@ public partial class ReportViewModel : ObservableObject
                 }
 
                 // Each edge uses its own view window when one is set, otherwise the shared one.
-                images[row.Channel] = new CurveReportImages(
-                    rising is null ? null : CurveImageRenderer.RenderRisingChannel(row.Channel, rising, row.RisingViewStartMs ?? row.ViewStartMs, row.RisingViewEndMs ?? row.ViewEndMs),
-                    falling is null ? null : CurveImageRenderer.RenderFallingChannel(row.Channel, falling, row.FallingViewStartMs ?? row.ViewStartMs, row.FallingViewEndMs ?? row.ViewEndMs));
+                images[row.Channel] = CurveImageRenderer.RenderChannel(row, rising, falling);
             }
             catch (Exception ex)
             {
